@@ -13,8 +13,8 @@ public class VoiceLoopbackTests
         using (var writer = new WaveFileWriter(Path.Combine(folder, name), new WaveFormat(44100, 16, 2)))
             for (int i = 0; i < 44100; i++)
             {
-                short sample = (short)(12000 * Math.Sin(2 * Math.PI * frequency * i / 44100));
-                writer.WriteSample(sample / 32768f); writer.WriteSample(sample / 32768f);
+                float sample = (float)(0.37 * Math.Sin(2 * Math.PI * frequency * i / 44100));
+                writer.WriteSample(sample); writer.WriteSample(sample);
             }
     }
 
