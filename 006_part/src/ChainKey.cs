@@ -142,7 +142,8 @@ internal sealed class ChainKey : NativeWindow
     private void SoundKey(int key, bool pressed)
     {
         if (key <= 0 || key == 0xFF) return;
-        if (captureWindow != IntPtr.Zero && GetForegroundWindow() != captureWindow) return;
+        if (pressed && captureWindow != IntPtr.Zero && GetForegroundWindow() != captureWindow)
+            return;
         int modifier = Modifier(key);
         if (pressed)
         {
