@@ -61,7 +61,7 @@ Installation installation=FindInstallation(localAppData);
 string target=PhysicalPath(args[1],true);
 // Version 0.0.0 marks the fallback from FindInstallation, so code 3 means no registered install
 // whose folder overlaps the data.
-if((installation.Version.Major==0)||(installation.AllUsers&&args[2]!="all")||!Overlaps(installation.Directory,data.Directory))return 3;
+if((installation.Version==new Version(0,0,0))||(installation.AllUsers&&args[2]!="all")||!Overlaps(installation.Directory,data.Directory))return 3;
 // A null pointer means the data sits under the default AppData location, so the migration refuses
 // to run.
 if(data.OriginalPointer==null||Overlaps(installation.Directory,data.Configuration)||Overlaps(target,data.Configuration))return 4;
