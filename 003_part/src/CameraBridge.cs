@@ -195,6 +195,7 @@ internal static class CameraBridge
             // Comma only between objects so the array stays valid JSON.
             if (rows.Length != 0) rows.Append(',');
             rows.Append("{\"pid\":").Append(pid);
+            int start = rows.Length;
             try
             {
                 using (Process process = Process.GetProcessById(pid))
@@ -211,8 +212,10 @@ internal static class CameraBridge
                             "F6", CultureInfo.InvariantCulture));
                 }
             }
-            catch (ArgumentException) { rows.Append(",\"unavailable\":true"); }
-            catch (InvalidOperationException) { rows.Append(",\"unavailable\":true"); }
+            // Figures read before the process exited are dropped with the marker.
+            catch (ArgumentException) { rows.Length = start; rows.Append(",\"unavailable\":true"); }
+            catch (InvalidOperationException) {
+                rows.Length = start; rows.Append(",\"unavailable\":true"); }
             rows.Append('}');
         }
         // Also reports this helper's own CPU time and lifetime, measured from its start time to
@@ -664,7 +667,7 @@ internal static class CameraBridge
             using (Stream input = Console.OpenStandardInput())
             {
                 // The 8-byte Ticks block is zeroed once at start and not written again here.
-                tickView.Write(0, 0);
+                tickView.Write(0, 0L);
                 // captured holds raw input, converted is the reader's work buffer and current is
                 // what the worker publishes; swapping converted and current avoids copying a frame
                 // under the lock.
@@ -695,7 +698,12 @@ internal static class CameraBridge
                                 Monitor.Enter(frameLock, ref locked);
                                 // Keep the pass as cheap as possible under the
                                 // cross-process lock.
-                                if (ready && frameMutex.WaitOne(20)) {
+                                // A mutex left by a consumer that died holding it is taken
+                                // over all the same.
+                                bool taken = false;
+                                if (ready) try { taken = frameMutex.WaitOne(20); }
+                                    catch (AbandonedMutexException) { taken = true; }
+                                if (taken) {
                                     try {
                                         // Eight 4-byte ints precede the pixels: byte count, width,
                                         // height, width again, three zeros and 1500.
