@@ -34,13 +34,13 @@ public class CameraBridgeTests : IDisposable
         int gone;
         using (var exited = Process.Start(new ProcessStartInfo("true") { UseShellExecute = false })) { exited.WaitForExit(); gone = exited.Id; }
         int self = Process.GetCurrentProcess().Id;
-        var result = Programs.Run("003_part", "CameraBridge", "resources " + self + "," + gone);
+        var result = Programs.Run("CameraBridge", "resources " + self + "," + gone);
         Assert.Equal(0, result.Code);
         Assert.StartsWith("{\"processes\":[{\"pid\":" + self + ",\"handles\":", result.Text);
         Assert.Contains(",\"cpuSeconds\":", result.Text);
         Assert.Contains("{\"pid\":" + gone + ",\"unavailable\":true}],\"probeCpuSeconds\":", result.Text);
-        Assert.Equal(1, Programs.Run("003_part", "CameraBridge", "resources " + self + ",x").Code);
-        Assert.Equal(1, Programs.Run("003_part", "CameraBridge", "resources 0").Code);
+        Assert.Equal(1, Programs.Run("CameraBridge", "resources " + self + ",x").Code);
+        Assert.Equal(1, Programs.Run("CameraBridge", "resources 0").Code);
     }
 
     // Mono keeps the per-user registry as folders under ~/.mono/registry, one values.xml a key.
@@ -55,7 +55,7 @@ public class CameraBridgeTests : IDisposable
     public void RegisterAndUnregisterThroughTheProgram()
     {
         string home = Programs.Temp(), item = CameraBridge.DeviceId(1);
-        var result = Programs.Run("003_part", "CameraBridge", "register \"" + dll + "\" 1", home);
+        var result = Programs.Run("CameraBridge", "register \"" + dll + "\" 1", home);
         Assert.Equal("{\"ok\":true,\"operation\":\"register\",\"machineRegistration\":false}\n", result.Text.Replace("\r", ""));
         Assert.Equal(dll, Values(home, @"CLSID\" + item + @"\InprocServer32")[""]);
         Assert.Equal("Both", Values(home, @"CLSID\" + CameraBridge.PropertiesId + @"\InprocServer32")["ThreadingModel"]);
@@ -64,11 +64,11 @@ public class CameraBridgeTests : IDisposable
         Assert.Equal(item, entry["CLSID"]);
         Assert.Equal("bratalix:camera-test:1", entry["DevicePath"]);
 
-        Assert.Equal(0, Programs.Run("003_part", "CameraBridge", "unregister \"" + dll + "\" 1", home).Code);
+        Assert.Equal(0, Programs.Run("CameraBridge", "unregister \"" + dll + "\" 1", home).Code);
         Assert.Null(Values(home, CameraBridge.CategoryRoot + item));
         Assert.Null(Values(home, @"CLSID\" + CameraBridge.PropertiesId + @"\InprocServer32"));
 
-        result = Programs.Run("003_part", "CameraBridge", "register \"" + dll + "\" 3", home);
+        result = Programs.Run("CameraBridge", "register \"" + dll + "\" 3", home);
         Assert.Equal(1, result.Code);
         Assert.Contains("Unknown formal camera device index.", result.Error);
     }
@@ -131,7 +131,7 @@ public class CameraBridgeTests : IDisposable
     public void SendPublishesPipedFramesAndRefusesOtherRates()
     {
         var frame = new byte[Frame];
-        var result = Programs.Run("003_part", "CameraBridge", "send 30", input: stdin => {
+        var result = Programs.Run("CameraBridge", "send 30", input: stdin => {
             var clock = Stopwatch.StartNew();
             for (int i = 0; i < 3; i++) { stdin.Write(frame, 0, frame.Length); stdin.Flush(); Thread.Sleep(300); }
             Thread.Sleep(Math.Max(0, 2400 - (int)clock.ElapsedMilliseconds));
@@ -140,7 +140,7 @@ public class CameraBridgeTests : IDisposable
         var lines = result.Error.Replace("\r", "").Split('\n');
         Assert.Equal("{\"type\":\"ready\",\"width\":1080,\"height\":1920,\"fps\":30,\"format\":\"RGBA\"}", lines[0]);
         Assert.StartsWith("{\"type\":\"frames\",\"received\":3,\"published\":", lines[1]);
-        Assert.Equal(1, Programs.Run("003_part", "CameraBridge", "send 45").Code);
+        Assert.Equal(1, Programs.Run("CameraBridge", "send 45").Code);
     }
 
     [Fact]

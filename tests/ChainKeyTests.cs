@@ -9,6 +9,6 @@ public class ChainKeyTests
     [InlineData("65 sound")]
     public void ArgumentsOutsideTheKeyRangeExit2(string arguments)
     {
-        Assert.Equal(2, Programs.Run("006_part", "ChainKey", arguments).Code);
+        Assert.Equal(2, Programs.Run("ChainKey", arguments).Code);
     }
 }

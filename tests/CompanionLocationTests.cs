@@ -9,12 +9,12 @@ public class CompanionLocationTests
     public void WithoutAnInstallMainWritesTheErrorJsonAndExits1()
     {
         string home = Programs.Temp();
-        var result = Programs.Run("002_part", "CompanionLocation", "", home);
+        var result = Programs.Run("CompanionLocation", "", home);
         Assert.Equal(1, result.Code);
         Assert.Equal("", result.Text);
         Assert.Equal("{\"stage\":\"lookup-installed\",\"code\":\"NO_INSTALL\",\"version\":null}", result.Error);
         // Other modes give no reason.
-        result = Programs.Run("002_part", "CompanionLocation", "--wizard", home);
+        result = Programs.Run("CompanionLocation", "--wizard", home);
         Assert.Equal(1, result.Code);
         Assert.Equal("", result.Error);
     }

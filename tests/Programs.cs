@@ -31,12 +31,12 @@ internal static class Programs
         catch (TargetInvocationException e) { throw e.InnerException; }
     }
 
-    /// <summary>Runs folder/bin/(this configuration)/net48/name.exe; stdin is closed after input.</summary>
-    internal static Result Run(string folder, string name, string arguments, string home = null, Action<Stream> input = null, params string[] environment)
+    /// <summary>Runs name/bin/(this configuration)/net48/name.exe; stdin is closed after input.</summary>
+    internal static Result Run(string name, string arguments, string home = null, Action<Stream> input = null, params string[] environment)
     {
         string root = Output.FullName, exe;
         while (!File.Exists(Path.Combine(root, "Directory.Build.props"))) root = Path.GetDirectoryName(root);
-        exe = Path.Combine(root, folder, "bin", Output.Parent.Name, "net48", name + ".exe");
+        exe = Path.Combine(root, name, "bin", Output.Parent.Name, "net48", name + ".exe");
         bool mono = Type.GetType("Mono.Runtime") != null;
         var info = new ProcessStartInfo(mono ? "mono" : exe, (mono ? "\"" + exe + "\" " : "") + arguments) {
             UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,

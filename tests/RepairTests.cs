@@ -8,8 +8,8 @@ public class RepairTests
     public void StaleCheckWithoutRecordsAnswers3AndAWrongArgumentCount4()
     {
         string home = Programs.Temp();
-        Assert.Equal(3, Programs.Run("001_part", "Repair", "stale-check", home).Code);
-        Assert.Equal(4, Programs.Run("001_part", "Repair", "stale-check extra", home).Code);
+        Assert.Equal(3, Programs.Run("Repair", "stale-check", home).Code);
+        Assert.Equal(4, Programs.Run("Repair", "stale-check extra", home).Code);
     }
 
     [Fact]

@@ -24,7 +24,7 @@ public class VoiceLoopbackTests
         string folder = Programs.Temp();
         Tone(folder, "Speakers.wav", 440);
         Tone(folder, "耳机 Headset.wav", 440);
-        var result = Programs.Run("004_part", "voice-loopback", "--list", null, null, "VOICE_LOOPBACK_ENDPOINTS", folder);
+        var result = Programs.Run("voice-loopback", "--list", null, null, "VOICE_LOOPBACK_ENDPOINTS", folder);
         Assert.Equal(0, result.Code);
         Assert.Equal("{\"default\":\"Speakers.wav\",\"devices\":[{\"id\":\"Speakers.wav\",\"name\":\"Speakers\",\"isDefault\":true}," +
             "{\"id\":\"耳机 Headset.wav\",\"name\":\"耳机 Headset\",\"isDefault\":false}]}", result.Text);
@@ -35,7 +35,7 @@ public class VoiceLoopbackTests
     {
         string folder = Programs.Temp();
         Tone(folder, "Tone.wav", 2000);
-        var result = Programs.Run("004_part", "voice-loopback", "--capture nope", null, stdin => Thread.Sleep(1200), "VOICE_LOOPBACK_ENDPOINTS", folder);
+        var result = Programs.Run("voice-loopback", "--capture nope", null, stdin => Thread.Sleep(1200), "VOICE_LOOPBACK_ENDPOINTS", folder);
         Assert.Equal(0, result.Code);
         Assert.Contains("INFO: device=Tone 44100Hz 2ch 16bit Pcm", result.Error);
         Assert.Equal(0, result.Output.Length % 262);
@@ -60,7 +60,7 @@ public class VoiceLoopbackTests
     [Fact]
     public void AnUnknownModeExits2()
     {
-        Assert.Equal(2, Programs.Run("004_part", "voice-loopback", "--bogus").Code);
-        Assert.Equal(2, Programs.Run("004_part", "voice-loopback", "").Code);
+        Assert.Equal(2, Programs.Run("voice-loopback", "--bogus").Code);
+        Assert.Equal(2, Programs.Run("voice-loopback", "").Code);
     }
 }
