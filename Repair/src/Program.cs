@@ -61,7 +61,7 @@ Installation installation=FindInstallation(localAppData);
 string target=PhysicalPath(args[1],true);
 // Version 0.0.0 marks the fallback from FindInstallation, so code 3 means no registered install
 // whose folder overlaps the data.
-if((installation.Version==new Version(0,0,0))||(installation.AllUsers&&args[2]!="all")||!Overlaps(installation.Directory,data.Directory))return 3;
+if(installation.Version==new Version(0,0,0)||(installation.AllUsers&&args[2]!="all")||!Overlaps(installation.Directory,data.Directory))return 3;
 // A null pointer means the data sits under the default AppData location, so the migration refuses
 // to run.
 if(data.OriginalPointer==null||Overlaps(installation.Directory,data.Configuration)||Overlaps(target,data.Configuration))return 4;
@@ -176,8 +176,8 @@ return false;
 /// the same value, compared case-insensitively.
 /// </summary>
 static bool SameInstallValue(RegistryKey registry,string key,string name,string expected){
-using(RegistryKey key2=registry.OpenSubKey(key))
-return expected==null?key2==null:key2!=null&&Same(key2.GetValue(name) as string,expected);
+using(RegistryKey subKey=registry.OpenSubKey(key))
+return expected==null?subKey==null:subKey!=null&&Same(subKey.GetValue(name) as string,expected);
 }
 static bool LocalAbsolute(string filename){
 return !string.IsNullOrEmpty(filename)&&filename.Length>=3&&char.IsLetter(filename[0])&&filename[1]==':'&&filename[2]=='\\';
@@ -286,19 +286,17 @@ return new DataLocation{Configuration=configuration,Root=Path.GetDirectoryName(d
 }
 static Installation FindInstallation(string localAppData){
 var found=new List<Installation>();
-RegistryKey registry;
-string command;int quote;
 // All four hive and view combinations are scanned. Because the 64-bit view is visited first, when
 // both views return the same entry the 64-bit one is the one kept.
 foreach(RegistryHive hive in new[]{RegistryHive.CurrentUser,RegistryHive.LocalMachine})foreach(RegistryView view in new[]{RegistryView.Registry64,RegistryView.Registry32}){
-using(registry=RegistryKey.OpenBaseKey(hive,view))
+using(RegistryKey registry=RegistryKey.OpenBaseKey(hive,view))
 using(RegistryKey key=registry.OpenSubKey(@"Software\"+Guid))
 using(RegistryKey uninstall=registry.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\"+Guid)){
 if(key==null&&uninstall==null)continue;
 // A missing uninstall key yields an empty command, which fails the quote check. Only installs with
 // an uninstaller are accepted.
-command=uninstall==null?"":uninstall.GetValue("UninstallString") as string ?? "";
-quote=command.Length>1&&command[0]=='"'?command.IndexOf('"',1):-1;
+string command=uninstall==null?"":uninstall.GetValue("UninstallString") as string ?? "";
+int quote=command.Length>1&&command[0]=='"'?command.IndexOf('"',1):-1;
 if(quote<=1)throw new Stop("旧安装登记不完整，请联系负责人核对安装目录。");
 string listed=command.Substring(1,quote-1);
 string registered=key==null?null:key.GetValue("InstallLocation") as string;
@@ -341,15 +339,15 @@ string state=Path.Combine(auth,"secure-state.bin");if(!File.Exists(state))return
 }
 static Dictionary<string,string> CopyTree(string source,string destination){
 Directory.CreateDirectory(destination);var files=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);
-foreach(string source0 in Tree(source)){
-string relative=source0.Substring(source.Length+1),destinationPath=Path.Combine(destination,relative);
+foreach(string sourcePath in Tree(source)){
+string relative=sourcePath.Substring(source.Length+1),destinationPath=Path.Combine(destination,relative);
 // Directories are recorded with a null hash, so AssertOriginalTree can match them against
 // Directory.Exists.
-if(Directory.Exists(source0)){Directory.CreateDirectory(destinationPath);files.Add(relative,null);continue;}
+if(Directory.Exists(sourcePath)){Directory.CreateDirectory(destinationPath);files.Add(relative,null);continue;}
 // The source stays open with FileShare.Read from hashing through copying, so no writer can change
 // it in between. The copy is then hashed again.
-using(var input=File.Open(RegularFile(source0),FileMode.Open,FileAccess.Read,FileShare.Read)){
-string hash=Hash(input);File.Copy(source0,destinationPath,false);
+using(var input=File.Open(RegularFile(sourcePath),FileMode.Open,FileAccess.Read,FileShare.Read)){
+string hash=Hash(input);File.Copy(sourcePath,destinationPath,false);
 if(FileHash(destinationPath)!=hash)throw new Stop("资料备份校验失败，原资料位置保持原样。");
 files.Add(relative,hash);
 }
