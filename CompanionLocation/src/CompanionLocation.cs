@@ -222,18 +222,18 @@ internal static class CompanionLocation
                                          RegistryHive.LocalMachine })
             foreach (var view in new[] { RegistryView.Registry64,
                                          RegistryView.Registry32 })
-            using (var b = RegistryKey.OpenBaseKey(hive, view))
-            using (var k = b.OpenSubKey(UninstallKey))
+            using (var baseKey = RegistryKey.OpenBaseKey(hive, view))
+            using (var key = baseKey.OpenSubKey(UninstallKey))
             {
-                var root = k == null
-                    ? null : k.GetValue("InstallLocation") as string;
+                var root = key == null
+                    ? null : key.GetValue("InstallLocation") as string;
                 AddInstalled(installed, root);
             }
-            var pf = Environment.GetFolderPath(
+            var programFiles = Environment.GetFolderPath(
                 Environment.SpecialFolder.ProgramFilesX86);
-            if (Local(pf))
+            if (Local(programFiles))
                 AddInstalled(installed, Path.Combine(
-                    pf, "webcast_mate"));
+                    programFiles, "webcast_mate"));
         }
         return Select(running, installed);
     }
@@ -259,17 +259,17 @@ internal static class CompanionLocation
                 // For a root C:\R the file is C:\R\13.4.2.575318218 followed by Program. Its
                 // directory must therefore be named Build and its parent must hold
                 // launcher_config.json, and a running image is judged by the same shape.
-                var root = new FileInfo(real).Directory;
-                if (root == null || root.Parent == null ||
+                var folder = new FileInfo(real).Directory;
+                if (folder == null || folder.Parent == null ||
                     !string.Equals(Path.GetFileName(real), Program,
                                    StringComparison.OrdinalIgnoreCase))
                     throw Issue("INVALID_LOCATION");
                 // The folder name is checked before the config is read, so a running copy from
                 // another build folder fails as VERSION_MISMATCH and names that folder.
-                if (root.Name != Build)
-                    throw Issue("VERSION_MISMATCH", root.Name);
+                if (folder.Name != Build)
+                    throw Issue("VERSION_MISMATCH", folder.Name);
                 phase = "read-launcher";
-                var config = Path.Combine(root.Parent.FullName,
+                var config = Path.Combine(folder.Parent.FullName,
                                           "launcher_config.json");
                 // A missing or unreadable config throws its own IO exception, which Main maps to a
                 // WIN32_ code.
