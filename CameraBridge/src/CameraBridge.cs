@@ -514,9 +514,8 @@ internal static class CameraBridge
         // A missing DLL fails before any registry access here.
         if (install && !File.Exists(dll))
             throw new FileNotFoundException("Camera DLL not found.");
-        // repairMissing != false is just repairMissing; ReadRetiredRegistrations throws if any
-        // retired entry is not provably this product's.
-        var retiredSnapshots = install && repairMissing != false &&
+        // ReadRetiredRegistrations throws if any retired entry is not provably this product's.
+        var retiredSnapshots = install && repairMissing &&
                 Array.IndexOf(FormalDevices, index) >= 0
             ? ReadRetiredRegistrations(classes, dll, null, true)
             : new Dictionary<string, Dictionary<string, string>>();
@@ -531,7 +530,7 @@ internal static class CameraBridge
             // Owned-but-missing adoption applies only on install with repairMissing, using dll's
             // folder as the accepted machine directory.
             if (!CanUseRegistration(registered, dll, install) &&
-                    (!install || repairMissing == false ||
+                    (!install || !repairMissing ||
                      !OwnsMissingRegistration(classes, registered,
                          server == item ? index : (int?)null,
                          Path.GetDirectoryName(dll))))
@@ -761,8 +760,8 @@ internal static class CameraBridge
                 // alive.
                 worker.IsBackground = true; worker.Start();
                 // Tells the host on standard error that the shared objects are set up.
-                Console.Error.WriteLine("{\"type\":\"ready\",\"width\":1080,\"height\":1920," +
-                    "\"fps\":" + targetFps + ",\"format\":\"RGBA\"}");
+                Console.Error.WriteLine("{\"type\":\"ready\",\"width\":" + Width + ",\"height\":" +
+                    Height + ",\"fps\":" + targetFps + ",\"format\":\"RGBA\"}");
                 try {
                     while (true) {
                         ReadFrame(input, captured);
