@@ -185,7 +185,7 @@ internal class Program
         float[] win = MakeHann(FFT_LEN);
         Complex[] fft = new Complex[FFT_LEN];
         // 10 for 1024 points, which is the exponent NAudio's FFT takes.
-        int m_fft = (int)Math.Log(FFT_LEN, 2);
+        int fftExponent = (int)Math.Log(FFT_LEN, 2);
         // Each frame is a 4-byte "SPEC" tag, two fixed bytes 0 and 1, then 256 bin bytes, for 262
         // bytes in all.
         byte[] frame = new byte[6 + SPEC_LEN];
@@ -210,18 +210,18 @@ internal class Program
             }
             // Applies the Hann window to the real part, and the imaginary part is cleared for the
             // forward transform.
-            for (int i = 0; i < FFT_LEN; i++) { fft[i].X = (float)(seg[i] * win[i]); fft[i].Y = 0; }
-            FastFourierTransform.FFT(true, m_fft, fft);
+            for (int i = 0; i < FFT_LEN; i++) { fft[i].X = seg[i] * win[i]; fft[i].Y = 0; }
+            FastFourierTransform.FFT(true, fftExponent, fft);
             // pick bins 0..~0.7*nyquist, spread linearly into 256 bar buckets
-            int usable = 512; // N/2
+            int usable = FFT_LEN / 2;
             // 512 * 0.7 truncates to 358, and the clamps keep it between 256 and 512.
-            int cap2 = (int)(usable * 0.7);
-            if (cap2 < SPEC_LEN) cap2 = SPEC_LEN;
-            if (cap2 > usable) cap2 = usable;
+            int binLimit = (int)(usable * 0.7);
+            if (binLimit < SPEC_LEN) binLimit = SPEC_LEN;
+            if (binLimit > usable) binLimit = usable;
             for (int i = 0; i < SPEC_LEN; i++) {
                 // Each bucket covers one or two bins: bucket 0 covers [0,1), bucket 1 covers
                 // [1,2), and bucket 255 covers [357,358).
-                int lo = i * cap2 / SPEC_LEN, hi = (i + 1) * cap2 / SPEC_LEN;
+                int lo = i * binLimit / SPEC_LEN, hi = (i + 1) * binLimit / SPEC_LEN;
                 // Guarantees every bucket reads at least one bin and never goes past bin 511.
                 if (hi <= lo) hi = lo + 1; if (hi > usable) hi = usable;
                 float peak = 0;
@@ -355,7 +355,7 @@ sealed class AudioTiming
         // Returns until two seconds have passed since the last line. The Interlocked flag allows
         // only one pending write, so while one is in flight the statistics keep accumulating.
         if (now - lastOutput < System.Diagnostics.Stopwatch.Frequency * 2 || Interlocked.Exchange(ref sending, 1) != 0) return;
-        string line = Formattable(packets, discontinuities, timestampErrors, packetDelayUs, callbackGapUs, StreamLatencyUs);
+        string line = FormatLine(packets, discontinuities, timestampErrors, packetDelayUs, callbackGapUs, StreamLatencyUs);
         // The line is written on the thread pool so the capture callback never blocks on stderr,
         // and the flag is cleared in finally even if the write fails.
         ThreadPool.QueueUserWorkItem(_ => { try { Console.Error.WriteLine(line); } catch (Exception) {} finally { Interlocked.Exchange(ref sending, 0); } });
@@ -363,7 +363,7 @@ sealed class AudioTiming
         packets = discontinuities = timestampErrors = 0;
         packetDelayUs = callbackGapUs = -1;
     }
-    static string Formattable(int packets, int gaps, int invalidTimestamps, long packetAge, long callbackGap, long streamLatency)
+    static string FormatLine(int packets, int gaps, int invalidTimestamps, long packetAge, long callbackGap, long streamLatency)
     {
         // Uses the invariant culture so the fields are space-separated plain integers whatever the
         // system locale.
