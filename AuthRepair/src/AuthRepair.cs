@@ -347,12 +347,12 @@ internal static class AuthRepair
         {
             throw new Stop("本机加密配置格式需要苏语支持核对，原授权文件已保留。");
         }
-        byte[] approved;
+        byte[] profileKey;
         try
         {
             // CurrentUser scope means only the account that protected the key can unprotect it;
             // the three listed results become a reset reason, others rethrow.
-            approved = ProtectedData.Unprotect(
+            profileKey = ProtectedData.Unprotect(
                 keyBlob.Skip(5).ToArray(), null, DataProtectionScope.CurrentUser);
         }
         catch (CryptographicException exception)
@@ -368,14 +368,14 @@ internal static class AuthRepair
         try
         {
             // The unwrapped key must be exactly 32 bytes.
-            if (approved.Length != 32)
+            if (profileKey.Length != 32)
             {
                 throw new Stop("本机加密配置格式异常，原授权文件已保留。");
             }
             var algorithm = SymmetricKeyAlgorithmProvider.OpenAlgorithm(
                 SymmetricAlgorithmNames.AesGcm);
             var key = algorithm.CreateSymmetricKey(
-                CryptographicBuffer.CreateFromByteArray(approved));
+                CryptographicBuffer.CreateFromByteArray(profileKey));
             // For a 100-byte file the nonce is bytes 3 to 14, ciphertext bytes 15 to 83 (84 − 15 =
             // 69 bytes), and the tag bytes 84 to 99.
             int cipherEnd = bytes.Length - 16;
@@ -424,7 +424,7 @@ internal static class AuthRepair
         }
         finally
         {
-            Array.Clear(approved, 0, approved.Length);
+            Array.Clear(profileKey, 0, profileKey.Length);
         }
     }
 

@@ -167,7 +167,7 @@ internal sealed class ChainKey : NativeWindow
         else if (!wasHeld && key == 44) Emit(key, Modifiers());
     }
 
-    private int ReadBinding()
+    private int ReadKey()
     {
         // RAWKEYBOARD has the make code at offset 0, the flags at 2 and the virtual key at 6; flag
         // bit 2 marks an E0-prefixed key.
@@ -218,7 +218,7 @@ internal sealed class ChainKey : NativeWindow
             {
                 // Flag bit 1 set marks a key release.
                 bool pressed = (Marshal.ReadInt16(buffer, headerSize + 2) & 1) == 0;
-                int key = ReadBinding();
+                int key = ReadKey();
                 if (sounds != null)
                 {
                     lock (sounds) SoundKey(key, pressed);
